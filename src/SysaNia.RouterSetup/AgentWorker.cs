@@ -17,7 +17,7 @@ internal sealed class AgentWorker : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var config = await AgentIdentity.LoadOrReregisterAsync(stoppingToken);
-        _client.DefaultRequestHeaders.Add("X-Agent-Key", config.AgentKey);
+        _client.DefaultRequestHeaders.Add("X-Agent-Key", config.Token);
 
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(30));
         do
@@ -182,7 +182,7 @@ internal sealed class AgentWorker : BackgroundService
         {
             try
             {
-                var reply = await ping.SendPingAsync("1.1.1.1", 2000);
+                var reply = await ping.SendPingAsync(Environment.GetEnvironmentVariable("PELDERIX_PING_HOST") ?? "1.1.1.1", 2000);
                 if (reply.Status == IPStatus.Success) latencies.Add(reply.RoundtripTime);
             }
             catch (PingException) { }

@@ -66,7 +66,7 @@ internal static class Program
         try
         {
             using var client = new HttpClient();
-            var manifest = await client.GetFromJsonAsync<UpdateManifest>("https://downloads.example/agent-version.json");
+            var manifest = await client.GetFromJsonAsync<UpdateManifest>(Environment.GetEnvironmentVariable("PELDERIX_UPDATE_URL") ?? "https://downloads.example/agent-version.json");
             if (manifest?.Version != null && manifest.Version != "1.2.0") Console.WriteLine($"A PELDERIX Agent update ({manifest.Version}) is available. Download: {(platform == "Windows" ? manifest.WindowsUrl : manifest.LinuxUrl)}");
         }
         catch { }

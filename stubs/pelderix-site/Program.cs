@@ -11,12 +11,13 @@ var password = app.Configuration["password"] ?? "pelderix";
 var version = app.Configuration["version"] ?? "1.2.0";
 var session = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
 var agents = new ConcurrentDictionary<string, Agent>();
+var unknownKey = Results.Json(new { error = "Unknown agent key." }, statusCode: 401);
 
 Agent? Caller(HttpRequest request, string? agentId = null) =>
     agents.Values.FirstOrDefault(a => a.Key == request.Headers["X-Agent-Key"].ToString() && (agentId is null || a.Id == agentId));
 IResult Keep<T>(Agent? agent, Func<Agent, ConcurrentQueue<T>> list, T item)
 {
-    if (agent is null) return Results.Json(new { error = "Unknown agent key." }, statusCode: 401);
+    if (agent is null) return unknownKey;
     if (agent.Deleted) return Results.Json(new { error = "This device was deleted." }, statusCode: 410);
     list(agent).Enqueue(item);
     return Results.Ok();
@@ -38,7 +39,7 @@ app.MapPost("/api/agents/telemetry/batch", (HttpRequest request, JsonElement bat
 
 app.MapGet("/api/agents/{agentId}/commands", (HttpRequest request, string agentId) =>
 {
-    if (Caller(request, agentId) is not { } agent) return Results.Json(new { error = "Unknown agent key." }, statusCode: 401);
+    if (Caller(request, agentId) is not { } agent) return unknownKey;
     var commands = new List<Command>();
     while (agent.Queue.TryDequeue(out var command)) commands.Add(command);
     return Results.Ok(commands);

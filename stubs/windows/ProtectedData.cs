@@ -1,4 +1,6 @@
-// Stands in for Windows' Data Protection API on Linux: AES-GCM with a key derived from this machine's id (/etc/machine-id).
+// Stands in for Windows' Data Protection API on Linux: AES-GCM with a key derived from this machine's id (the registry stand-in's MachineGuid).
+using Microsoft.Win32;
+
 namespace System.Security.Cryptography;
 
 internal static class ProtectedData
@@ -24,5 +26,5 @@ internal static class ProtectedData
     }
 
     private static byte[] MachineKey() =>
-        SHA256.HashData(Text.Encoding.UTF8.GetBytes("DPAPI LocalMachine " + (File.Exists("/etc/machine-id") ? File.ReadAllText("/etc/machine-id").Trim() : Environment.MachineName)));
+        SHA256.HashData(Text.Encoding.UTF8.GetBytes("DPAPI LocalMachine " + (Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography")?.GetValue("MachineGuid") ?? Environment.MachineName)));
 }

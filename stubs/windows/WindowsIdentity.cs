@@ -1,4 +1,5 @@
-// Stands in for Windows on Linux: the current user's identity and its administrator role, where root (uid 0) is the administrator.
+// Stands in for Windows on Linux: the current user's identity and its administrator role, where root (uid 0) is the administrator,
+// and the well-known accounts that stubs/windows/FileSecurity.cs grants access to.
 using System.Runtime.InteropServices;
 
 namespace System.Security.Principal;
@@ -19,3 +20,7 @@ internal sealed class WindowsPrincipal(WindowsIdentity identity)
 {
     public bool IsInRole(WindowsBuiltInRole role) => role == WindowsBuiltInRole.Administrator && identity.UserId == 0;
 }
+
+internal enum WellKnownSidType { LocalSystemSid, BuiltinAdministratorsSid }
+
+internal sealed record SecurityIdentifier(WellKnownSidType SidType, SecurityIdentifier? DomainSid);

@@ -19,6 +19,7 @@ public sealed class InstallerTests : IDisposable
             var registration = (await Agent(config.AgentId)).GetProperty("registration");
             Assert.Equal(("PAIR-42", "fiber_isp", "Centre North", "1.2.0"), (registration.GetProperty("pairing_code").GetString(), registration.GetProperty("network_type").GetString(), registration.GetProperty("fibre_centre_location").GetString(), registration.GetProperty("agent_version").GetString()));
             Assert.ThrowsAny<JsonException>(() => JsonDocument.Parse(File.ReadAllBytes(ConfigPath)));
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(ConfigPath));
             Assert.Equal(config, await Program.ReadConfig());
             Assert.StartsWith("Sign-in failed (401)", (await Assert.ThrowsAsync<HttpRequestException>(() => Register("", "wrong"))).Message);
         }

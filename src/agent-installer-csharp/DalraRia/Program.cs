@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Http.Json;
+using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
@@ -82,7 +83,12 @@ internal static class Program
     {
         Directory.CreateDirectory(DataDirectory);
         var bytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(config), null, DataProtectionScope.LocalMachine);
-        await File.WriteAllBytesAsync(ConfigPath, bytes);
+        var security = new FileSecurity();
+        security.SetAccessRuleProtection(true, false);
+        foreach (var sid in new[] { WellKnownSidType.LocalSystemSid, WellKnownSidType.BuiltinAdministratorsSid })
+            security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid, null), FileSystemRights.FullControl, AccessControlType.Allow));
+        await using var file = new FileInfo(ConfigPath).Create(FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, security);
+        await file.WriteAsync(bytes);
     }
 
     internal static Task ClearConfig()

@@ -53,6 +53,13 @@ public sealed class InstallerTests : IDisposable
             Assert.Contains($"A PELDERIX Agent update (1.3.0) is available. Download: {Url}/downloads/1.3.0/SysaNia-Setup.exe", output);
             Assert.Contains("Installation complete.", output);
             Assert.EndsWith("SysaNia.exe\" --service", File.ReadAllText(Path.Combine(ScmState, "SysaNia", "binPath")));
+
+            // Run again while the installed executable is busy running as the service.
+            File.Copy("/bin/sleep", "PELDERIX/SysaNia.exe", true);
+            Sc("config", "SysaNia", "binPath=", "PELDERIX/SysaNia.exe 300");
+            Sc("start", "SysaNia");
+            Assert.Contains("Installation complete.", await Output(() => Program.Main([])));
+            Assert.EndsWith("SysaNia.exe\" --service", File.ReadAllText(Path.Combine(ScmState, "SysaNia", "binPath")));
         }
         finally
         {

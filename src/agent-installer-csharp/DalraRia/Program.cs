@@ -166,7 +166,11 @@ internal static class Program
     {
         var source = Environment.ProcessPath ?? throw new InvalidOperationException("Could not determine the installer location.");
         Directory.CreateDirectory(InstallDirectory);
-        File.Copy(source, InstalledAgentPath, true);
+        if (!string.Equals(Path.GetFullPath(source), Path.GetFullPath(InstalledAgentPath), StringComparison.OrdinalIgnoreCase))
+        {
+            if (await RunSc("stop", "SysaNia") == 0) using (var service = new ServiceController("SysaNia")) service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            File.Copy(source, InstalledAgentPath, true);
+        }
 
         var binPath = $"\"{InstalledAgentPath}\" --service";
         var exists = await RunSc("query", "SysaNia") == 0;

@@ -13,6 +13,7 @@ internal sealed class AgentWorker : BackgroundService
     private static readonly string BufferDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "PELDERIX", "Agent", "buffer");
     private readonly PerformanceCounter _cpuCounter = new("Processor", "% Processor Time", "_Total");
     private long _lastNetworkBytes;
+    private long _lastNetworkTimestamp;
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -194,8 +195,9 @@ internal sealed class AgentWorker : BackgroundService
         var bytes = interfaces.Sum(n => n.GetIPv4Statistics().BytesReceived + n.GetIPv4Statistics().BytesSent);
         var errors = interfaces.Sum(n => { try { var s = n.GetIPv4Statistics(); return s.IncomingPacketsWithErrors + s.OutgoingPacketsWithErrors; } catch { return 0d; } });
         var localIp = interfaces.SelectMany(n => n.GetIPProperties().UnicastAddresses).FirstOrDefault(a => a.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)?.Address.ToString() ?? "unknown";
-        var throughput = Math.Max(0, (bytes - _lastNetworkBytes) * 8d / 30 / 1_000_000);
+        var throughput = _lastNetworkTimestamp == 0 ? 0 : Math.Max(0, (bytes - _lastNetworkBytes) * 8d / Stopwatch.GetElapsedTime(_lastNetworkTimestamp).TotalSeconds / 1_000_000);
         _lastNetworkBytes = bytes;
+        _lastNetworkTimestamp = Stopwatch.GetTimestamp();
         return (Math.Round(cpu, 1), Math.Round(ram, 1), Math.Round(disk, 1), Math.Round(latency, 1), Math.Round(loss, 1), Math.Round(throughput, 2), errors, 0, localIp);
     }
 }

@@ -36,6 +36,7 @@ public sealed class AgentWorkerTests : IDisposable
             var batches = agent.GetProperty("batches").EnumerateArray().ToArray();
             Assert.Equal(new[] { config.AgentId, "offline-agent" }, batches.Select(b => b.GetProperty("agent_id").GetString()).Order());
             Assert.All(batches, b => Assert.Equal(8, b.GetProperty("series").EnumerateObject().Count()));
+            Assert.All(batches, b => Assert.Equal(0, b.GetProperty("series").GetProperty("throughput")[0].GetProperty("v").GetDouble())); // a worker's first sample has nothing to compare with
             var results = agent.GetProperty("results").EnumerateArray().Select(r => (r.GetProperty("success").GetBoolean(), r.GetProperty("result").ToString(), r.GetProperty("error").ToString())).ToArray();
             Assert.Contains("\"device_status\":\"healthy\"", results[0].Item2);
             Assert.Equal((true, """{"service_name":"PelderixTestService","status":"Running"}""", ""), results[1]);

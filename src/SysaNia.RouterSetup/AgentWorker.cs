@@ -115,6 +115,10 @@ internal sealed class AgentWorker : BackgroundService
                 await SendWithRetry("/api/agents/telemetry/batch", payload, ct);
                 file.Delete();
             }
+            catch (JsonException)
+            {
+                file.Delete();
+            }
             catch (Exception) when (!ct.IsCancellationRequested)
             {
                 return;

@@ -13,9 +13,11 @@ public sealed class AgentWorkerTests : IDisposable
     public async Task BuffersWhileTheSiteIsDownThenSendsTelemetryRunsCommandsAndStopsOnceTheDeviceIsDeleted()
     {
         await Program.WriteConfig(new AgentConfig("offline-agent", "key", "certificate", "win-offline"));
+        Directory.CreateDirectory(BufferDirectory);
+        File.WriteAllText(Path.Combine(BufferDirectory, "truncated.json"), "{\"agent_id\":"); // the oldest, left by a crash mid-write
         var offline = new AgentWorker();
         await offline.StartAsync(CancellationToken.None);
-        await Until(() => Task.FromResult(Directory.Exists(BufferDirectory) && Directory.GetFiles(BufferDirectory).Length == 1), 60);
+        await Until(() => Task.FromResult(Directory.Exists(BufferDirectory) && Directory.GetFiles(BufferDirectory).Length == 2), 60);
         await offline.StopAsync(CancellationToken.None);
 
         var site = StartSite();

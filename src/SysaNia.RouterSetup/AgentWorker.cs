@@ -176,6 +176,7 @@ internal sealed class AgentWorker : BackgroundService
     private async Task<(double cpu, double ram, double disk, double latency, double loss, double throughput, double errors, double temperature, string localIp)> Collect()
     {
         var cpu = Math.Clamp(_cpuCounter.NextValue(), 0, 100);
+        GC.Collect(0); // the machine's memory load is read afresh at each collection
         var gc = GC.GetGCMemoryInfo();
         var ram = gc.TotalAvailableMemoryBytes <= 0 ? 0 : (double)gc.MemoryLoadBytes / gc.TotalAvailableMemoryBytes * 100;
         var drives = DriveInfo.GetDrives().Where(d => d.IsReady && d.DriveType == DriveType.Fixed).ToArray();

@@ -20,7 +20,7 @@ internal sealed class AgentWorker : BackgroundService
         var config = await AgentIdentity.LoadOrReregisterAsync(stoppingToken);
         _client.DefaultRequestHeaders.Add("X-Agent-Key", config.Token);
 
-        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(30));
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(config.IntervalSeconds));
         do
         {
             try { config = await AgentIdentity.LoadAsync(stoppingToken); break; }

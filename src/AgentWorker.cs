@@ -40,7 +40,7 @@ internal sealed class AgentWorker : BackgroundService
             catch (DeviceDeletedException)
             {
                 await AgentIdentity.ReregisterAsync(stoppingToken);
-                return; 
+                return;
             }
             catch when (!stoppingToken.IsCancellationRequested)
             {

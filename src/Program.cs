@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Win32;
@@ -73,6 +74,7 @@ internal static class Program
         catch { }
     }
     private static Task CheckForUpdate() => CheckForUpdate("Windows");
+
     internal static async Task<AgentConfig?> ReadConfig()
     {
         if (!File.Exists(ConfigPath)) return null;
@@ -129,7 +131,6 @@ internal static class Program
         var finalDeviceId = enrolled.DeviceId ?? "win-" + machineId[..Math.Min(12, machineId.Length)];
         return new AgentConfig(enrolled.AgentId, enrolled.Token, enrolled.Certificate, finalDeviceId, enrolled.IntervalSeconds ?? 30);
     }
-
 
     static async Task EnsureSuccess(HttpResponseMessage response, string operation)
     {
@@ -194,6 +195,7 @@ internal static class Program
 
 internal sealed record AgentConfig(string AgentId, string Token, string Certificate, string DeviceId, int IntervalSeconds = 30);
 internal sealed record LoginResponse(string Token);
-internal sealed record RegistrationResponse([property: System.Text.Json.Serialization.JsonPropertyName("agent_id")] string AgentId, [property: System.Text.Json.Serialization.JsonPropertyName("token")] string Token, [property: System.Text.Json.Serialization.JsonPropertyName("certificate")] string Certificate, [property: System.Text.Json.Serialization.JsonPropertyName("device_id")] string? DeviceId, [property: System.Text.Json.Serialization.JsonPropertyName("interval_seconds")] int? IntervalSeconds);internal sealed record UpdateManifest(string Version, string WindowsUrl, string LinuxUrl);
+internal sealed record RegistrationResponse([property: JsonPropertyName("agent_id")] string AgentId, [property: JsonPropertyName("token")] string Token, [property: JsonPropertyName("certificate")] string Certificate, [property: JsonPropertyName("device_id")] string? DeviceId, [property: JsonPropertyName("interval_seconds")] int? IntervalSeconds);
+internal sealed record UpdateManifest(string Version, string WindowsUrl, string LinuxUrl);
 
 internal sealed class DeviceDeletedException(string message) : Exception(message);
